@@ -96,6 +96,23 @@ internal static partial class IpHelper
         internal UnsafeBytes16 Ipv6Address;
         internal uint ScopeId;
 
+        internal static SockaddrInet FromIpAddress(IPAddress address)
+        {
+            var sockaddr = new SockaddrInet { Family = (ushort)address.AddressFamily };
+            byte[] bytes = address.GetAddressBytes();
+            if (address.AddressFamily == AddressFamily.InterNetwork)
+            {
+                sockaddr.Ipv4OrFlowInfo = BitConverter.ToUInt32(bytes);
+            }
+            else
+            {
+                bytes.CopyTo(sockaddr.Ipv6Address);
+                sockaddr.ScopeId = (uint)address.ScopeId;
+            }
+
+            return sockaddr;
+        }
+
         internal unsafe IPAddress? ToIpAddress()
         {
             var family = (AddressFamily)Family;

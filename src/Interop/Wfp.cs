@@ -14,6 +14,8 @@ internal static partial class Wfp
     internal const uint FwpActionBlock = 0x00001001;
     internal const uint FwpActionPermit = 0x00001002;
 
+    internal const uint FwpEAlreadyExists = 0x80320009;
+
     // FWP_DATA_TYPE values.
     internal const uint FwpEmpty = 0;
     internal const uint FwpUint8 = 1;

@@ -132,7 +132,7 @@ public sealed class KillSwitch : IDisposable
     private void OpenEngine()
     {
         if (_engine != 0) return;
-        var session = new FwpmSession0 { Flags = FWPM_SESSION_FLAG_DYNAMIC, TxnWaitTimeoutInMSec = 10_000 };
+        var session = new FwpmSession0 { Flags = FwpmSessionFlagDynamic, TxnWaitTimeoutInMSec = 10_000 };
         Check(FwpmEngineOpen0(null, 10u, 0, in session, out _engine), "FwpmEngineOpen0");
     }
 
@@ -157,7 +157,7 @@ public sealed class KillSwitch : IDisposable
             }
         };
         var r = FwpmProviderAdd0(_engine, in provider, 0);
-        if (r != 0 && r != FWP_E_ALREADY_EXISTS) Check(r, "FwpmProviderAdd0");
+        if (r != 0 && r != FwpEAlreadyExists) Check(r, "FwpmProviderAdd0");
 
         var subLayer = new FwpmSubLayer0
         {
@@ -171,7 +171,7 @@ public sealed class KillSwitch : IDisposable
             Weight = ushort.MaxValue
         };
         r = FwpmSubLayerAdd0(_engine, in subLayer, 0);
-        if (r != 0 && r != FWP_E_ALREADY_EXISTS) Check(r, "FwpmSubLayerAdd0");
+        if (r != 0 && r != FwpEAlreadyExists) Check(r, "FwpmSubLayerAdd0");
         _providerCreated = true;
     }
 
@@ -183,30 +183,30 @@ public sealed class KillSwitch : IDisposable
 
         // Weight 1 — block everything as the default for our sub-layer. More specific rules with higher weight override this.
         foreach (var layer in connectLayers.Concat(recvAcceptLayers))
-            AddFilter(arena, layer, FWP_ACTION_BLOCK, WeightBlockAll, "Block all traffic", default);
+            AddFilter(arena, layer, FwpActionBlock, WeightBlockAll, "Block all traffic", default);
 
         var flagsCondition = new FwpmFilterCondition0
         {
             FieldKey = ConditionFlags,
-            MatchType = FWP_MATCH_FLAGS_ALL_SET,
-            ConditionValue = FwpValue0.FromUInt32(FWP_CONDITION_FLAG_IS_LOOPBACK)
+            MatchType = FwpMatchFlagsAllSet,
+            ConditionValue = FwpValue0.FromUInt32(FwpConditionFlagIsLoopback)
         };
         // Weight 15 — loopback.
         foreach (var layer in connectLayers.Concat(recvAcceptLayers))
         {
-            AddFilter(arena, layer, FWP_ACTION_PERMIT, WeightPermitLoopback, "Permit loopback", [flagsCondition]);
+            AddFilter(arena, layer, FwpActionPermit, WeightPermitLoopback, "Permit loopback", [flagsCondition]);
         }
 
         var interfaceCondition = new FwpmFilterCondition0
         {
             FieldKey = ConditionIpLocalInterface,
-            MatchType = FWP_MATCH_EQUAL,
-            ConditionValue = FwpValue0.Pointer(FWP_UINT64, arena.Alloc(policy.TunnelInterfaceLuid))
+            MatchType = FwpMatchEqual,
+            ConditionValue = FwpValue0.Pointer(FwpUint64, arena.Alloc(policy.TunnelInterfaceLuid))
         };
         // Weight 14 — traffic through the tunnel interface. BlockIpv6=true => only v4 layers.
         foreach (var layer in policy.BlockIpv6 ? outboundLayers : [.. connectLayers, .. recvAcceptLayers])
         {
-            AddFilter(arena, layer, FWP_ACTION_PERMIT, WeightPermitTunnel, "Permit tunnel interface", [interfaceCondition]);
+            AddFilter(arena, layer, FwpActionPermit, WeightPermitTunnel, "Permit tunnel interface", [interfaceCondition]);
         }
 
         // Weight 12 — traffic to the upstream proxy itself.
@@ -223,7 +223,7 @@ public sealed class KillSwitch : IDisposable
                 remoteAddrCond = new FwpmFilterCondition0
                 {
                     FieldKey = ConditionIpRemoteAddress,
-                    MatchType = FWP_MATCH_EQUAL,
+                    MatchType = FwpMatchEqual,
                     ConditionValue = FwpValue0.FromUInt32(addr)
                 };
             }
@@ -236,24 +236,24 @@ public sealed class KillSwitch : IDisposable
                 remoteAddrCond = new FwpmFilterCondition0
                 {
                     FieldKey = ConditionIpRemoteAddress,
-                    MatchType = FWP_MATCH_EQUAL,
-                    ConditionValue = FwpValue0.Pointer(FWP_V6_ADDR_MASK, arena.AllocArray([.. blob]))
+                    MatchType = FwpMatchEqual,
+                    ConditionValue = FwpValue0.Pointer(FwpV6AddrMask, arena.AllocArray([.. blob]))
                 };
             }
 
             var remotePort = new FwpmFilterCondition0
             {
                 FieldKey = ConditionIpRemotePort,
-                MatchType = FWP_MATCH_EQUAL,
+                MatchType = FwpMatchEqual,
                 ConditionValue = FwpValue0.FromUInt16((ushort)policy.ProxyPort)
             };
             var tcpProto = new FwpmFilterCondition0
             {
                 FieldKey = ConditionIpProtocol,
-                MatchType = FWP_MATCH_EQUAL,
-                ConditionValue = FwpValue0.FromUInt8(IPPROTO_TCP)
+                MatchType = FwpMatchEqual,
+                ConditionValue = FwpValue0.FromUInt8(IpProtoTcp)
             };
-            AddFilter(arena, layer, FWP_ACTION_PERMIT, WeightPermitProxy, $"Permit upstream proxy {proxy}:{policy.ProxyPort}",
+            AddFilter(arena, layer, FwpActionPermit, WeightPermitProxy, $"Permit upstream proxy {proxy}:{policy.ProxyPort}",
                 [remoteAddrCond, remotePort, tcpProto]);
 
             if (policy.ProxyPort > 0)
@@ -261,10 +261,10 @@ public sealed class KillSwitch : IDisposable
                 var udpProto = new FwpmFilterCondition0
                 {
                     FieldKey = ConditionIpProtocol,
-                    MatchType = FWP_MATCH_EQUAL,
-                    ConditionValue = FwpValue0.FromUInt8(IPPROTO_UDP)
+                    MatchType = FwpMatchEqual,
+                    ConditionValue = FwpValue0.FromUInt8(IpProtoUdp)
                 };
-                AddFilter(arena, layer, FWP_ACTION_PERMIT, WeightPermitProxy, $"Permit upstream proxy UDP {proxy}",
+                AddFilter(arena, layer, FwpActionPermit, WeightPermitProxy, $"Permit upstream proxy UDP {proxy}",
                     [remoteAddrCond, udpProto]);
             }
         }
@@ -274,22 +274,22 @@ public sealed class KillSwitch : IDisposable
             var udpProto = new FwpmFilterCondition0
             {
                 FieldKey = ConditionIpProtocol,
-                MatchType = FWP_MATCH_EQUAL,
-                ConditionValue = FwpValue0.FromUInt8(IPPROTO_UDP)
+                MatchType = FwpMatchEqual,
+                ConditionValue = FwpValue0.FromUInt8(IpProtoUdp)
             };
             var remotePort = new FwpmFilterCondition0
             {
                 FieldKey = ConditionIpRemotePort,
-                MatchType = FWP_MATCH_EQUAL,
+                MatchType = FwpMatchEqual,
                 ConditionValue = FwpValue0.FromUInt16(67)
             };
             var localPort = new FwpmFilterCondition0
             {
                 FieldKey = ConditionIpLocalPort,
-                MatchType = FWP_MATCH_EQUAL,
+                MatchType = FwpMatchEqual,
                 ConditionValue = FwpValue0.FromUInt16(68)
             };
-            AddFilter(arena, LayerAleAuthConnectV4, FWP_ACTION_PERMIT, WeightPermitDhcp, "Permit DHCP",
+            AddFilter(arena, LayerAleAuthConnectV4, FwpActionPermit, WeightPermitDhcp, "Permit DHCP",
                 [udpProto, remotePort, localPort]);
         }
 
@@ -301,11 +301,11 @@ public sealed class KillSwitch : IDisposable
                 var addrCond = new FwpmFilterCondition0
                 {
                     FieldKey = ConditionIpRemoteAddress,
-                    MatchType = FWP_MATCH_EQUAL,
-                    ConditionValue = FwpValue0.Pointer(FWP_V4_ADDR_MASK, arena.Alloc(new FwpV4AddrAndMask { Addr = network, Mask = mask }))
+                    MatchType = FwpMatchEqual,
+                    ConditionValue = FwpValue0.Pointer(FwpV4AddrMask, arena.Alloc(new FwpV4AddrAndMask { Addr = network, Mask = mask }))
                 };
                 foreach (var layer in outboundLayers)
-                    AddFilter(arena, layer, FWP_ACTION_PERMIT, WeightPermitLan, $"Permit {label}", [addrCond]);
+                    AddFilter(arena, layer, FwpActionPermit, WeightPermitLan, $"Permit {label}", [addrCond]);
             }
         }
 
@@ -315,19 +315,19 @@ public sealed class KillSwitch : IDisposable
             var dnsPort = new FwpmFilterCondition0
             {
                 FieldKey = ConditionIpRemotePort,
-                MatchType = FWP_MATCH_EQUAL,
+                MatchType = FwpMatchEqual,
                 ConditionValue = FwpValue0.FromUInt16(53)
             };
-            foreach (var proto in new byte[] { IPPROTO_UDP, IPPROTO_TCP })
+            foreach (var proto in new byte[] { IpProtoUdp, IpProtoTcp })
             {
                 var protoCond = new FwpmFilterCondition0
                 {
                     FieldKey = ConditionIpProtocol,
-                    MatchType = FWP_MATCH_EQUAL,
+                    MatchType = FwpMatchEqual,
                     ConditionValue = FwpValue0.FromUInt8(proto)
                 };
-                AddFilter(arena, LayerAleAuthConnectV4, FWP_ACTION_BLOCK, WeightBlockDns,
-                    $"Block DNS outside tunnel ({(proto == IPPROTO_UDP ? "UDP" : "TCP")})", [dnsPort, protoCond]);
+                AddFilter(arena, LayerAleAuthConnectV4, FwpActionBlock, WeightBlockDns,
+                    $"Block DNS outside tunnel ({(proto == IpProtoUdp ? "UDP" : "TCP")})", [dnsPort, protoCond]);
             }
         }
     }

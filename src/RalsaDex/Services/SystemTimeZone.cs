@@ -52,7 +52,7 @@ public static class SystemTimeZone
         return $"{zone.Id} (UTC{sign}{offset.Duration():hh\\:mm})";
     }
 
-    public static async Task<string> SetAsync(string ianaId, CancellationToken cancellationToken)
+    public static async Task<string> SetAsync(string ianaId, CancellationToken cancellationToken = default)
     {
         string windowsId = ToWindowsId(ianaId)
             ?? throw new InvalidOperationException(Loc.T("ErrTimeZoneNoMapping", ianaId));

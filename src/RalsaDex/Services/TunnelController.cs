@@ -48,7 +48,7 @@ public sealed class TunnelController : IAsyncDisposable
     /// <param name="defaultKind">Protocol used when the input does not state one.</param>
     /// <param name="options">Tunnel options.</param>
     /// <param name="cancellationToken">Cancellation token.</param>
-    public async Task ConnectAsync(string rawProxy, ProxyKind defaultKind, TunnelOptions options, CancellationToken cancellationToken)
+    public async Task ConnectAsync(string rawProxy, ProxyKind defaultKind, TunnelOptions options, CancellationToken cancellationToken = default)
     {
         await _mutex.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
@@ -104,7 +104,7 @@ public sealed class TunnelController : IAsyncDisposable
     }
 
     /// <summary>Looks up the current public egress IP.</summary>
-    public async Task<PublicIpInfo?> GetPublicIpAsync(CancellationToken cancellationToken)
+    public async Task<PublicIpInfo?> GetPublicIpAsync(CancellationToken cancellationToken = default)
     {
         var info = await PublicIpLookup.GetAsync((source, reason) => Log(Localization.Loc.T("LogPublicIpSourceFailed", source, reason)),
             cancellationToken).ConfigureAwait(false);
