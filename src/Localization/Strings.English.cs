@@ -18,6 +18,14 @@ internal static partial class Strings
         ["TimeZoneStatusMatched"] = "This PC's time zone matches the proxy location.",
         ["TimeZoneStatusUnknown"] = "The proxy location's time zone is not known yet.",
 
+        ["ButtonAutoSetTimeZone"] = "Use the proxy's time zone",
+        ["ButtonCheckPublicIp"] = "Check public IP",
+        ["ButtonClearLog"] = "Clear log",
+        ["ButtonConnect"] = "Connect",
+        ["ButtonCopyLog"] = "Copy log",
+        ["ButtonDisconnect"] = "Disconnect",
+        ["ButtonRestoreNetwork"] = "Restore network",
+
         ["DialogCleanupTimeoutBody"] = "Restoring the network is taking too long. If the internet does not work, start RalsaDex again and use Restore network.",
         ["DialogElevationBody"] = "RalsaDex changes routes, DNS and firewall filters, so it must run as administrator. Start it again with \"Run as administrator\".",
         ["DialogElevationTitle"] = "Administrator rights required",
@@ -53,6 +61,14 @@ internal static partial class Strings
         ["KillSwitchOff"] = "Kill switch: off",
         ["KillSwitchOnConnected"] = "Kill switch: on",
         ["KillSwitchOnDegraded"] = "Kill switch: on, traffic blocked until the proxy recovers",
+
+        ["LabelDnsServers"] = "DNS servers",
+        ["LabelLanguage"] = "Language",
+        ["LabelLatency"] = "Latency",
+        ["LabelProxy"] = "Proxy",
+        ["LabelPublicIp"] = "Public IP",
+        ["LabelSystemTimeZone"] = "PC time zone",
+        ["LabelTimeZone"] = "Proxy time zone",
 
         ["LogAppReady"] = "RalsaDex is ready.",
         ["LogAutoReconnect"] = "Reconnecting automatically, attempt {0} of {1}.",
@@ -103,6 +119,11 @@ internal static partial class Strings
         ["LogTun2SocksStopTimeout"] = "tun2socks did not stop in time.",
         ["LogTun2SocksStopped"] = "tun2socks stopped.",
         ["LogTunAdapterReady"] = "Tunnel adapter {0} is ready (index {1}, LUID {2}).",
+
+        ["OptionAllowLan"] = "Allow local network (LAN) traffic",
+        ["OptionBlockDns"] = "Block DNS outside the tunnel",
+        ["OptionBlockIpv6"] = "Block IPv6",
+        ["OptionStartWithWindows"] = "Start with Windows",
 
         ["ParseEmpty"] = "Enter a proxy address.",
         ["ParseFourPartsAmbiguous"] = "Four parts were given, but neither host:port:user:pass nor user:pass:host:port fits.",
