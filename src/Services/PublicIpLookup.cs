@@ -19,19 +19,20 @@ public static class PublicIpLookup
         ("ipwho.is", "https://ipwho.is/"),
     ];
 
-    private static readonly HttpClient Http = CreateClient();
-
     /// <summary>
     /// The first source's answer; each source that fails or answers without an ip is
     /// reported through <paramref name="onSourceFailed"/>(name, reason). Null when all fail.
     /// </summary>
     public static async Task<PublicIpInfo?> GetAsync(Action<string, string> onSourceFailed, CancellationToken cancellationToken)
     {
+        // A fresh client per lookup: a pooled connection opened before the tunnel
+        // came up would still report the old route's IP.
+        using HttpClient http = CreateClient();
         foreach ((string name, string url) in Sources)
         {
             try
             {
-                string body = await Http.GetStringAsync(url, cancellationToken).ConfigureAwait(false);
+                string body = await http.GetStringAsync(url, cancellationToken).ConfigureAwait(false);
                 using JsonDocument json = JsonDocument.Parse(body);
                 JsonElement root = json.RootElement;
                 string? ip = ReadString(root, "ip");
