@@ -7,21 +7,9 @@ namespace RalsaDex.Tests;
 /// <summary>Runs against stubs/netsh, which records each call's arguments.</summary>
 public class NetworkConfiguratorTests : IDisposable
 {
-    private readonly string _netshLog = Path.GetTempFileName();
-    private readonly string? _originalPath = Environment.GetEnvironmentVariable("PATH");
+    private readonly StubTools _netsh = new("RALSADEX_NETSH_LOG");
 
-    public NetworkConfiguratorTests()
-    {
-        Environment.SetEnvironmentVariable("PATH", Path.Combine(TestSupport.RepositoryRoot, "stubs") + Path.PathSeparator + _originalPath);
-        Environment.SetEnvironmentVariable("RALSADEX_NETSH_LOG", _netshLog);
-    }
-
-    public void Dispose()
-    {
-        Environment.SetEnvironmentVariable("PATH", _originalPath);
-        Environment.SetEnvironmentVariable("RALSADEX_NETSH_LOG", null);
-        File.Delete(_netshLog);
-    }
+    public void Dispose() => _netsh.Dispose();
 
     [Fact]
     public async Task Routes_AreAddedThenRolledBackInReverse()
@@ -40,9 +28,9 @@ public class NetworkConfiguratorTests : IDisposable
             "interface ipv4 add route prefix=128.0.0.0/1 interface=7 nexthop=198.18.0.1 metric=1 store=active",
             "interface ipv4 delete route prefix=203.0.113.5/32 interface=3 store=active",
             "interface ipv4 add route prefix=203.0.113.5/32 interface=3 nexthop=0.0.0.0 metric=1 store=active",
-        ], File.ReadAllLines(_netshLog));
+        ], File.ReadAllLines(_netsh.FilePath));
 
-        File.WriteAllText(_netshLog, string.Empty);
+        File.WriteAllText(_netsh.FilePath, string.Empty);
         await network.RollbackAsync();
 
         Assert.Equal(
@@ -50,7 +38,7 @@ public class NetworkConfiguratorTests : IDisposable
             "interface ipv4 delete route prefix=203.0.113.5/32 interface=3 store=active",
             "interface ipv4 delete route prefix=128.0.0.0/1 interface=7 store=active",
             "interface ipv4 delete route prefix=0.0.0.0/1 interface=7 store=active",
-        ], File.ReadAllLines(_netshLog));
+        ], File.ReadAllLines(_netsh.FilePath));
     }
 
     [Fact]
@@ -62,6 +50,6 @@ public class NetworkConfiguratorTests : IDisposable
             new PhysicalPath(3, IPAddress.Parse("192.0.2.1"), IsOnLink: false), CancellationToken.None);
 
         Assert.Contains("interface ipv4 add route prefix=203.0.113.5/32 interface=3 nexthop=192.0.2.1 metric=1 store=active",
-            File.ReadAllLines(_netshLog));
+            File.ReadAllLines(_netsh.FilePath));
     }
 }

@@ -21,3 +21,30 @@ internal static class TestSupport
         return directory?.FullName ?? throw new DirectoryNotFoundException("RalsaDex.slnx");
     }
 }
+
+/// <summary>
+/// Puts stubs/ first on PATH and points <c>variable</c> at a temporary file that the
+/// stand-in writes; undone on dispose.
+/// </summary>
+internal sealed class StubTools : IDisposable
+{
+    private readonly string _variable;
+    private readonly string? _originalPath = Environment.GetEnvironmentVariable("PATH");
+
+    public StubTools(string variable)
+    {
+        _variable = variable;
+        Environment.SetEnvironmentVariable("PATH", Path.Combine(TestSupport.RepositoryRoot, "stubs") + Path.PathSeparator + _originalPath);
+        Environment.SetEnvironmentVariable(variable, FilePath);
+    }
+
+    /// <summary>The stand-in's file; it does not exist until the stand-in writes it.</summary>
+    public string FilePath { get; } = Path.Combine(Path.GetTempPath(), $"ralsadex-{Guid.NewGuid():N}");
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("PATH", _originalPath);
+        Environment.SetEnvironmentVariable(_variable, null);
+        File.Delete(FilePath);
+    }
+}
