@@ -23,6 +23,22 @@ public class TunnelControllerTests
     }
 
     [Fact]
+    public async Task Connect_WhileConnected_IsRejectedAndLeavesTheSessionAlone()
+    {
+        await using TunnelController controller = new();
+        typeof(TunnelController).GetProperty(nameof(TunnelController.State))!.SetValue(controller, TunnelState.Connected);
+        List<TunnelStatus> statuses = [];
+        controller.StatusChanged += statuses.Add;
+
+        InvalidOperationException error = await Assert.ThrowsAsync<InvalidOperationException>(() =>
+            controller.ConnectAsync("socks5://127.0.0.1:1080", ProxyKind.Socks5, new TunnelOptions()));
+
+        Assert.Equal(Localization.Loc.T("ErrSessionAlreadyActive"), error.Message);
+        Assert.Empty(statuses);
+        Assert.Equal(TunnelState.Connected, controller.State);
+    }
+
+    [Fact]
     public async Task ForceRestoreNetwork_ReportsDisconnected()
     {
         await using TunnelController controller = new();

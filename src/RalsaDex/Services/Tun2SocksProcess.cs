@@ -46,7 +46,7 @@ public sealed class Tun2SocksProcess(RuntimeAssets assets, Action<string> log) :
         }
         catch (Exception)
         {
-            _supportsInterfaceFlag = false;
+            return false;
         }
         return _supportsInterfaceFlag.Value;
     }
@@ -102,11 +102,15 @@ public sealed class Tun2SocksProcess(RuntimeAssets assets, Action<string> log) :
             process.Exited += (_, _) =>
             {
                 int code = SafeExitCode(process);
-                if (ReferenceEquals(Volatile.Read(ref _process), process))
+
+                // Start() holds the gate until the field is set, so an instant exit is still seen here.
+                lock (_gate)
                 {
-                    log(Loc.T("LogTun2SocksExited", code));
-                    ExitedUnexpectedly?.Invoke(code);
+                    if (!ReferenceEquals(_process, process)) return;
                 }
+
+                log(Loc.T("LogTun2SocksExited", code));
+                ExitedUnexpectedly?.Invoke(code);
             };
 
             if (!process.Start())

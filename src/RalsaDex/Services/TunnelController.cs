@@ -51,13 +51,14 @@ public sealed class TunnelController : IAsyncDisposable
     public async Task ConnectAsync(string rawProxy, ProxyKind defaultKind, TunnelOptions options, CancellationToken cancellationToken = default)
     {
         await _mutex.WaitAsync(cancellationToken).ConfigureAwait(false);
+        if (State is TunnelState.Connecting or TunnelState.Connected or TunnelState.Degraded)
+        {
+            _mutex.Release();
+            throw new InvalidOperationException(Localization.Loc.T("ErrSessionAlreadyActive"));
+        }
+
         try
         {
-            if (State is TunnelState.Connecting or TunnelState.Connected or TunnelState.Degraded)
-            {
-                throw new InvalidOperationException(Localization.Loc.T("ErrSessionAlreadyActive"));
-            }
-
             SetState(TunnelState.Connecting, Localization.LocalizedText.Of("StatePreparing"));
             await ConnectCoreAsync(rawProxy, defaultKind, options, cancellationToken).ConfigureAwait(false);
         }
@@ -306,8 +307,7 @@ public sealed class TunnelController : IAsyncDisposable
     {
         _ = Task.Run(async () =>
         {
-            SetState(TunnelState.Degraded, Localization.LocalizedText.Of("StateTunnelDied",exitCode));
-            await TryRestartTunnelAsync().ConfigureAwait(false);
+            await TryRestartTunnelAsync(exitCode).ConfigureAwait(false);
         });
     }
 
@@ -316,7 +316,7 @@ public sealed class TunnelController : IAsyncDisposable
     /// kill-switch filters stay in place while the process is being recreated.
     /// Gives up (stays Degraded but filtered) after a limit.
     /// </summary>
-    private async Task TryRestartTunnelAsync()
+    private async Task TryRestartTunnelAsync(int exitCode)
     {
         if (!await _mutex.WaitAsync(TimeSpan.FromSeconds(30)).ConfigureAwait(false))
         {
@@ -330,6 +330,7 @@ public sealed class TunnelController : IAsyncDisposable
                 return;
             }
 
+            SetState(TunnelState.Degraded, Localization.LocalizedText.Of("StateTunnelDied",exitCode));
             _restartCount++;
             if (_restartCount > MaxTunnelRestarts)
             {
