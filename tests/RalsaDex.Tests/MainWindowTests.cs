@@ -9,7 +9,7 @@ public class MainWindowTests
     {
         string src = Path.Combine(TestSupport.RepositoryRoot, "src");
         string window = File.ReadAllText(Path.Combine(src, "Views", "MainWindow.xaml"));
-        string viewModel = File.ReadAllText(Path.Combine(src, "Main", "ViewModels", "MainViewModel.cs"));
+        string viewModel = File.ReadAllText(Path.Combine(src, "ViewModels", "MainViewModel.cs"));
         string[] paths = Regex.Matches(window, @"\{Binding (\w+)|DisplayMemberPath=""(\w+)""")
             .Select(match => match.Groups[1].Success ? match.Groups[1].Value : match.Groups[2].Value)
             .ToArray();
