@@ -76,11 +76,11 @@ public sealed class KillSwitch : IDisposable
         var previous = _filterIds.ToArray();
         _filterIds.Clear();
         using var arena = new NativeArena();
-        var committed = false;
+        var inTransaction = false;
         try
         {
             Check(FwpmTransactionBegin0(_engine, 0), "FwpmTransactionBegin0");
-            committed = true;
+            inTransaction = true;
             EnsureProviderAndSubLayer(arena);
             AddFilters(policy, arena);
 
@@ -88,7 +88,7 @@ public sealed class KillSwitch : IDisposable
             foreach (var id in replacing)
             {
                 var r = FwpmFilterDeleteById0(_engine, id);
-                if (r != 0)
+                if (r != ErrorSuccess)
                     _log(Loc.T("LogKillSwitchDeleteOldFailed", id, r));
             }
 
@@ -96,7 +96,7 @@ public sealed class KillSwitch : IDisposable
         }
         catch
         {
-            if (committed) FwpmTransactionAbort0(_engine);
+            if (inTransaction) FwpmTransactionAbort0(_engine);
             _filterIds.Clear();
             _filterIds.AddRange(previous);
             throw;
@@ -111,7 +111,7 @@ public sealed class KillSwitch : IDisposable
             foreach (var id in _filterIds)
             {
                 var r = FwpmFilterDeleteById0(_engine, id);
-                if (r != 0)
+                if (r != ErrorSuccess)
                     _log(Loc.T("LogKillSwitchDeleteFailed", id, r));
             }
 
@@ -133,7 +133,7 @@ public sealed class KillSwitch : IDisposable
     {
         if (_engine != 0) return;
         var session = new FwpmSession0 { Flags = FwpmSessionFlagDynamic, TxnWaitTimeoutInMSec = 10_000 };
-        Check(FwpmEngineOpen0(null, 10u, 0, in session, out _engine), "FwpmEngineOpen0");
+        Check(FwpmEngineOpen0(null, RpcCAuthnWinNt, 0, in session, out _engine), "FwpmEngineOpen0");
     }
 
     private void CloseEngine()
@@ -157,7 +157,7 @@ public sealed class KillSwitch : IDisposable
             }
         };
         var r = FwpmProviderAdd0(_engine, in provider, 0);
-        if (r != 0 && r != FwpEAlreadyExists) Check(r, "FwpmProviderAdd0");
+        if (r != ErrorSuccess && r != FwpEAlreadyExists) Check(r, "FwpmProviderAdd0");
 
         var subLayer = new FwpmSubLayer0
         {
@@ -171,7 +171,7 @@ public sealed class KillSwitch : IDisposable
             Weight = ushort.MaxValue
         };
         r = FwpmSubLayerAdd0(_engine, in subLayer, 0);
-        if (r != 0 && r != FwpEAlreadyExists) Check(r, "FwpmSubLayerAdd0");
+        if (r != ErrorSuccess && r != FwpEAlreadyExists) Check(r, "FwpmSubLayerAdd0");
         _providerCreated = true;
     }
 
@@ -371,7 +371,7 @@ public sealed class KillSwitch : IDisposable
 
     private static void Check(uint status, string what)
     {
-        if (status != 0)
+        if (status != ErrorSuccess)
             throw new KillSwitchException(Loc.T("ErrWfpCallFailed", what, status, DescribeWfpError(status)), status);
     }
 
@@ -386,7 +386,7 @@ public sealed class KillSwitch : IDisposable
         unchecked((uint)-2144206843) => "FWP_E_PROVIDER_NOT_FOUND",
         unchecked((uint)-2144206841) => "FWP_E_SUBLAYER_NOT_FOUND",
         unchecked((uint)-2144206840) => "FWP_E_NOT_FOUND",
-        unchecked((uint)-2144206839) => "FWP_E_ALREADY_EXISTS",
+        FwpEAlreadyExists => "FWP_E_ALREADY_EXISTS",
         unchecked((uint)-2144206838) => "FWP_E_IN_USE",
         unchecked((uint)-2144206837) => "FWP_E_DYNAMIC_SESSION_IN_PROGRESS",
         unchecked((uint)-2144206836) => "FWP_E_WRONG_SESSION",

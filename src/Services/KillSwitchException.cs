@@ -1,5 +1,3 @@
-using RalsaDex.Interop;
-
 namespace RalsaDex.Services;
 
 /// <summary>

@@ -31,7 +31,7 @@ public sealed class MainViewModel : ObservableObject, IAsyncDisposable
 
     private readonly Action _onLanguageChanged;
 
-    private RalsaDex.Models.ProxyKind _proxyKind;
+    private ProxyKind _proxyKind;
     private string _dnsServers;
     private bool _allowLanTraffic;
     private bool _blockDnsOutsideTunnel;
@@ -412,8 +412,8 @@ public sealed class MainViewModel : ObservableObject, IAsyncDisposable
 
         try
         {
-            var previous = await SystemTimeZone.SetAsync(target).ConfigureAwait(true);
-            AppendLog(Loc.T("LogTimeZoneSet", previous, target));
+            var windowsId = await SystemTimeZone.SetAsync(target).ConfigureAwait(true);
+            AppendLog(Loc.T("LogTimeZoneSet", windowsId, target));
             if (SystemTimeZone.IsAutoUpdateEnabled())
             {
                 AppendLog(Loc.T("LogTimeZoneAutoUpdateOn"));
